@@ -128,11 +128,10 @@ namespace DCAMair
                 processInfo.FileName = registryValue;
 
                 Console.WriteLine(_jobManager.savedResult);
-                // work is only logged. The real arguments go through ArgumentList, so each path
-                // stays one argument even if it contains spaces.
+                // work is only logged. The real arguments go through Arguments, each one quoted,
+                // so each path stays one argument even if it contains spaces.
                 string work = "-sourcetype trios-dm";
-                processInfo.ArgumentList.Add("-sourcetype");
-                processInfo.ArgumentList.Add("trios-dm");
+                processInfo.Arguments = "\"-sourcetype\" \"trios-dm\"";
 
                 // GetFullPath gives "C:\ddstemp\valnobex\" with a trailing separator, so the prefix
                 // test below rejects siblings such as "C:\ddstemp\valnobex2\".
@@ -154,10 +153,8 @@ namespace DCAMair
                     work = work + path + "/";
                     work += " -designpath ";
                     work = work + path + "/";
-                    processInfo.ArgumentList.Add("-sourcepath");
-                    processInfo.ArgumentList.Add(path + "/");
-                    processInfo.ArgumentList.Add("-designpath");
-                    processInfo.ArgumentList.Add(path + "/");
+                    processInfo.Arguments += " \"-sourcepath\" \"" + path + "/\"";
+                    processInfo.Arguments += " \"-designpath\" \"" + path + "/\"";
                 }
                 Console.WriteLine(work);
 

@@ -557,8 +557,7 @@ namespace DCAMair
                 // PowerShell 실행을 위한 ProcessStartInfo 설정
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = "powershell";
-                psi.ArgumentList.Add("-Command");
-                psi.ArgumentList.Add($"Get-ItemProperty -Path '{safePath}' -Name '{safeName}' | Select-Object -ExpandProperty '{safeName}'");
+                psi.Arguments = $"\"-Command\" \"Get-ItemProperty -Path '{safePath}' -Name '{safeName}' | Select-Object -ExpandProperty '{safeName}'\"";
                 psi.RedirectStandardOutput = true;
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;

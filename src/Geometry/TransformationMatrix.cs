@@ -2,8 +2,6 @@ using LanlaZa.CAMair.Api.Protocol.V1;
 
 namespace DCAMair.Geometry;
 
-using Vector3 = Geometry.Vector3;
-
 /// <summary>
 /// A 3×4 affine matrix. E00–E22 hold the rotation and E03, E13, E23 the translation, with an
 /// implied bottom row of 0 0 0 1.

@@ -11,6 +11,41 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes {
 
+  /// <summary>Holder for reflection information generated from v1/anatomy_item_types.proto</summary>
+  public static partial class AnatomyItemTypesReflection {
+
+    #region Descriptor
+    /// <summary>File descriptor for v1/anatomy_item_types.proto</summary>
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
+    }
+    private static pbr::FileDescriptor descriptor;
+
+    static AnatomyItemTypesReflection() {
+      byte[] descriptorData = global::System.Convert.FromBase64String(
+          string.Concat(
+            "Cht2MS9hbmF0b215X2l0ZW1fdHlwZXMucHJvdG8SMWxhbmxhemEuY2FtYWly",
+            "LmFwaS5wcm90b2NvbC52MS5hbmF0b215X2l0ZW1fdHlwZXMaG3YxL2NhbWFp",
+            "cl9pbnRlZ3JhdGlvbi5wcm90byJRChVOZWVkZWRBbmF0b215SXRlbURhdGES",
+            "EwoLbWFyZ2luX2xpbmUYASABKAgSIwobdG9vdGhfYW5hdG9taWNhbF9kaXJl",
+            "Y3Rpb25zGAIgASgIIsMBCg9BbmF0b215SXRlbURhdGESPQoLbWFyZ2luX2xp",
+            "bmUYASABKAsyKC5sYW5sYXphLmNhbWFpci5hcGkucHJvdG9jb2wudjEuUG9s",
+            "eWxpbmUScQobdG9vdGhfYW5hdG9taWNhbF9kaXJlY3Rpb25zGAIgASgLMkwu",
+            "bGFubGF6YS5jYW1haXIuYXBpLnByb3RvY29sLnYxLmFuYXRvbXlfaXRlbV90",
+            "eXBlcy5Ub290aEFuYXRvbWljYWxEaXJlY3Rpb25zIhsKGVRvb3RoQW5hdG9t",
+            "aWNhbERpcmVjdGlvbnNCMqoCL0xhbmxhWmEuQ0FNYWlyLkFwaS5Qcm90b2Nv",
+            "bC5WMS5BbmF0b215SXRlbVR5cGVzYgZwcm90bzM="));
+      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+          new pbr::FileDescriptor[] { global::LanlaZa.CAMair.Api.Protocol.V1.CamairIntegrationReflection.Descriptor, },
+          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.NeededAnatomyItemData), global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.NeededAnatomyItemData.Parser, new[]{ "MarginLine", "ToothAnatomicalDirections" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.AnatomyItemData), global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.AnatomyItemData.Parser, new[]{ "MarginLine", "ToothAnatomicalDirections" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.ToothAnatomicalDirections), global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.ToothAnatomicalDirections.Parser, null, null, null, null, null)
+          }));
+    }
+    #endregion
+
+  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class NeededAnatomyItemData : pb::IMessage<NeededAnatomyItemData>
@@ -360,6 +395,121 @@ namespace LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes {
             input.ReadMessage(ToothAnatomicalDirections);
             break;
           }
+        }
+      }
+    }
+
+  }
+
+  [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+  public sealed partial class ToothAnatomicalDirections : pb::IMessage<ToothAnatomicalDirections>
+      , pb::IBufferMessage
+  {
+    private static readonly pb::MessageParser<ToothAnatomicalDirections> _parser = new pb::MessageParser<ToothAnatomicalDirections>(() => new ToothAnatomicalDirections());
+    private pb::UnknownFieldSet _unknownFields;
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public static pb::MessageParser<ToothAnatomicalDirections> Parser { get { return _parser; } }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public static pbr::MessageDescriptor Descriptor {
+      get { return global::LanlaZa.CAMair.Api.Protocol.V1.AnatomyItemTypes.AnatomyItemTypesReflection.Descriptor.MessageTypes[2]; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    pbr::MessageDescriptor pb::IMessage.Descriptor {
+      get { return Descriptor; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public ToothAnatomicalDirections() {
+      OnConstruction();
+    }
+
+    partial void OnConstruction();
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public ToothAnatomicalDirections(ToothAnatomicalDirections other) : this() {
+      _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public ToothAnatomicalDirections Clone() {
+      return new ToothAnatomicalDirections(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public override bool Equals(object other) {
+      return Equals(other as ToothAnatomicalDirections);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public bool Equals(ToothAnatomicalDirections other) {
+      if (ReferenceEquals(other, null)) {
+        return false;
+      }
+      if (ReferenceEquals(other, this)) {
+        return true;
+      }
+      return Equals(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public override int GetHashCode() {
+      int hash = 1;
+      if (_unknownFields != null) {
+        hash ^= _unknownFields.GetHashCode();
+      }
+      return hash;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public override string ToString() {
+      return pb::JsonFormatter.ToDiagnosticString(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public void WriteTo(pb::CodedOutputStream output) {
+      output.WriteRawMessage(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(ref output);
+      }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public int CalculateSize() {
+      int size = 0;
+      if (_unknownFields != null) {
+        size += _unknownFields.CalculateSize();
+      }
+      return size;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public void MergeFrom(ToothAnatomicalDirections other) {
+      if (other == null) {
+        return;
+      }
+      _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    public void MergeFrom(pb::CodedInputStream input) {
+      input.ReadRawMessage(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+        switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+            break;
         }
       }
     }
