@@ -133,14 +133,15 @@ namespace DCAMair
                 string work = "-sourcetype trios-dm";
                 processInfo.Arguments = "\"-sourcetype\" \"trios-dm\"";
 
-                // GetFullPath gives "C:\ddstemp\valnobex\" with a trailing separator, so the prefix
-                // test below rejects siblings such as "C:\ddstemp\valnobex2\".
-                string baseDir = Path.GetFullPath("C:/ddstemp/valnobex/");
+                // The job folders were saved under JobManager.JobDataPath. GetFullPath gives
+                // "C:\ddstemp\3shape\" with a trailing separator, so the prefix test below rejects
+                // siblings such as "C:\ddstemp\3shape2\".
+                string baseDir = Path.GetFullPath(JobManager.JobDataPath + "/");
                 // If every folder is skipped, CAM still starts with only the -sourcetype pair.
                 foreach (var d in keyJobIdDictionary)
                 {
                     (jobId, key) = d;
-                    string path = "C:/ddstemp/valnobex/" + key;
+                    string path = JobManager.JobDataPath + "/" + key;
                     string fullPath = Path.GetFullPath(path);
                     // For example, "..\x" resolves to "C:\ddstemp\x" and is skipped. An empty name
                     // resolves to the base folder itself and fails the length test.
