@@ -349,7 +349,9 @@ namespace DCAMair
             notifyIcon?.Dispose();
             if (_host != null)
             {
-                _host.StopAsync();
+                // The host must have stopped before Environment.Exit: under Mono, Exit waits forever
+                // while the gRPC server is still shutting down.
+                _host.StopAsync().Wait();
                 _host.Dispose();
             }
             // 폼 종료
