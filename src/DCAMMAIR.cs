@@ -253,7 +253,7 @@ namespace DCAMair
 
             // mail
             lblEmail.Location = new Point(pictureBox.Width + 45, lblWebsite.Location.Y + lblWebsite.Height + 3);
-            emailLabel.Location = new Point(pictureBox.Width + lblEmail.Width + 10, lblWebsite.Location.Y + lblWebsite.Height + 3);
+            emailLabel.Location = new Point(pictureBox.Width + 45 + lblEmail.Width, lblWebsite.Location.Y + lblWebsite.Height + 3);
 
             // open source
             lblOpenSourceLicense.Location = new Point(pictureBox.Width + 45, lblEmail.Location.Y + lblEmail.Height + 3);
