@@ -65,4 +65,18 @@ public class FileUtilsTests : IDisposable
 
         Assert.Equal(new List<float> { 10f, 20f }, FirstVertexXOfEachRecord(File.ReadAllBytes(_file)));
     }
+
+    [Fact]
+    public void SaveStl_AndSaveStl2_OverALongerFile_LeaveNothingOfItBehind()
+    {
+        var longer = new FacetIdList { Ids = { 0, 1, 0 } };
+
+        FileUtils.SaveStl(TwoFacets(), _file, longer);
+        FileUtils.SaveStl(TwoFacets(), _file);
+        Assert.Equal(new List<float> { 10f, 20f }, FirstVertexXOfEachRecord(File.ReadAllBytes(_file)));
+
+        FileUtils.SaveStl(TwoFacets(), _file, longer);
+        FileUtils.SaveStl2(TwoFacets(), _file, new List<int>());
+        Assert.Equal(new List<float> { 10f, 20f }, FirstVertexXOfEachRecord(File.ReadAllBytes(_file)));
+    }
 }

@@ -12,7 +12,7 @@ public class FileUtils
     /// </summary>
     public static void SaveStl(Mesh model, string fileName, FacetIdList? facetsToExport = null)
     {
-        using var writer = new BinaryWriter(File.OpenWrite(fileName));
+        using var writer = new BinaryWriter(File.Create(fileName));
         var facets = facetsToExport == null ? model.Facets.ToArray() : facetsToExport.Ids.Select(id => model.Facets[id]).ToArray();
             
         byte[] header = new byte[80];
@@ -42,7 +42,7 @@ public class FileUtils
     /// </summary>
     public static void SaveStl2(Mesh model, string fileName, List<int> _outerList)
     {
-        using var writer = new BinaryWriter(File.OpenWrite(fileName));
+        using var writer = new BinaryWriter(File.Create(fileName));
         var facets = model.Facets.ToArray();
             
         byte[] header = new byte[80];
