@@ -21,7 +21,7 @@ public class PartnerComponentDiscoveryServer
     /// </summary>
     public async Task Start(int grpcCommunicationPort, CancellationToken cancellationToken)
     {
-        var udpClient = new UdpClient
+        using var udpClient = new UdpClient
         {
             ExclusiveAddressUse = false,
             EnableBroadcast = true,
@@ -31,7 +31,18 @@ public class PartnerComponentDiscoveryServer
         udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, 6643));
 
         while (!cancellationToken.IsCancellationRequested)
-            await StartReceivingMessages(udpClient, grpcCommunicationPort, cancellationToken);
+        {
+            try
+            {
+                await StartReceivingMessages(udpClient, grpcCommunicationPort, cancellationToken);
+            }
+            catch (SocketException exception)
+            {
+                // A failed receive or send (on Windows, a reset after replying to a closed port)
+                // is logged, and the loop goes on answering.
+                _logger.LogWarning(exception.ToString());
+            }
+        }
 
         udpClient.Close();
     }
