@@ -445,7 +445,7 @@ namespace DCAMair
         {
             if (_host != null)
             {
-                _host.StopAsync();
+                _host.StopAsync().Wait();
                 _host.Dispose();
             }
             StartBackgroundTask(args);
