@@ -362,6 +362,7 @@ namespace DCAMair
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // 폼을 닫으려 할 때, X 버튼을 누르면 폼을 숨기고, 프로그램은 종료되지 않음
+            if (e.CloseReason != CloseReason.UserClosing) return;
             e.Cancel = true;
             this.Hide(); // X 버튼을 누르면 숨기기
         }
