@@ -1,12 +1,20 @@
+using System.Text.Json;
+using LanlaZa.CAMair.Api.Protocol.V1;
+using LanlaZa.CAMair.Api.Protocol;
+using DCAMair.Geometry;
+
 namespace DCAMair
 {
-    public static class ServiceConstants
+    internal static class Program
     {
-        public const string ServiceLogName = "GRPCWorkerLog";
-        public const string ServiceLogSourceName = "GRPCWorkerSource";
-        /// <summary>
-        /// 75 MiB, which is 78,643,200 bytes.
-        /// </summary>
-        public const int MaxMessageLength = 75*1024*1024;
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            // Relative paths then resolve against the executable's folder, whatever folder the
+            // program was started from.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            ApplicationConfiguration.Initialize();
+            Application.Run(new Form1(args));
+        }
     }
 }
