@@ -399,8 +399,8 @@ namespace DCAMair
                                 options.Port)).Configure<EventLogSettings>(
                             logConfig =>
                             {
-                                logConfig.LogName = "GRPCWorkerLog";
-                                logConfig.SourceName = "GRPCWorkerSource";
+                                logConfig.LogName = ServiceConstants.ServiceLogName;
+                                logConfig.SourceName = ServiceConstants.ServiceLogSourceName;
                             });
                 })
                 .ConfigureLogging(e => e.AddFilter<EventLogLoggerProvider>(level => level >= LogLevel.Information))
@@ -661,7 +661,7 @@ namespace DCAMair
             var options = new List<ChannelOption>
             {
                 // 75 MB
-                new ChannelOption("grpc.max_receive_message_length", 75 * 1024 * 1024) ,
+                new ChannelOption("grpc.max_receive_message_length", ServiceConstants.MaxMessageLength) ,
             };
 
             var server = new Server(options)
