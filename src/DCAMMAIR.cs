@@ -218,7 +218,7 @@ namespace DCAMair
                 TextAlign = ContentAlignment.MiddleLeft
             };
             // 🌐 Open Source Licenses 텍스트
-            Label lblOpenSource2 = new Label
+            Label openSourceLabel = new Label
             {
                 Text = "View",
                 Font = new Font("Arial", 10, FontStyle.Underline),
@@ -240,7 +240,7 @@ namespace DCAMair
             // 이메일, URL 정보가 클릭했을때 mail 포멧에 맞게 들아가는 이벤트
             linkLabel.Click += LinkLabel_Click;
             emailLabel.Click += LblEmail_Click;
-            lblOpenSource2.Click += OpenSourceLabel_Click;
+            openSourceLabel.Click += OpenSourceLabel_Click;
 
             // 타이틀 label
             lblTitle.Location = new Point(pictureBox.Width + 45, pictureBox.Height - (pictureBox.Height / 2) + 7);
@@ -257,7 +257,7 @@ namespace DCAMair
 
             // open source
             lblOpenSourceLicense.Location = new Point(pictureBox.Width + 45, lblEmail.Location.Y + lblEmail.Height + 3);
-            lblOpenSource2.Location = new Point(pictureBox.Width + 115 + lblOpenSourceLicense.Width, lblEmail.Location.Y + lblEmail.Height + 3);
+            openSourceLabel.Location = new Point(pictureBox.Width + 115 + lblOpenSourceLicense.Width, lblEmail.Location.Y + lblEmail.Height + 3);
 
             // copyright
             lblCopyright.Location = new Point(pictureBox.Width - (pictureBox.Width / 2), this.Height - lblCopyright.Height - 50); // 좌측 하단 배치
@@ -271,7 +271,7 @@ namespace DCAMair
             this.Controls.Add(lblEmail);
             this.Controls.Add(emailLabel);
             this.Controls.Add(lblOpenSourceLicense);
-            this.Controls.Add(lblOpenSource2);
+            this.Controls.Add(openSourceLabel);
             this.Controls.Add(lblCopyright);
 
 }

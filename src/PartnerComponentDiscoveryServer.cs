@@ -73,14 +73,14 @@ public class PartnerComponentDiscoveryServer
             return;
         }
         
-        var responeBytes = (new ComponentDiscoveryResponse()
+        var responseBytes = (new ComponentDiscoveryResponse()
             {
                 Port = grpcCommunicationPort,
                 Host = Dns.GetHostName()
             })
             .ToByteArray();
         // The reply goes straight back to the sender's endpoint.
-        await udpClient.SendAsync(responeBytes, responeBytes.Length, clientIpEndPoint);
+        await udpClient.SendAsync(responseBytes, responseBytes.Length, clientIpEndPoint);
 
     }
 }
