@@ -39,8 +39,7 @@ namespace DCAMair
         /// </summary>
         public override Task<ConnectResponse> Connect(ConnectRequest request, ServerCallContext context)
         {
-            string nowMode = "";
-            nowMode = _nowMode();
+            string nowMode = _nowMode();
 
             List<MachineIdentifier> nowMachineIds;
             if (nowMode == DEF_NEXOD_M1)
@@ -82,8 +81,7 @@ namespace DCAMair
                 // are dropped, not merged.
                 if (!accumulatedData.TryGetValue(requestStream.Current.Key, out JobData existingData))
                 {
-                    StartJobRequest data = requestStream.Current;
-                    accumulatedData.Add(requestStream.Current.Key, data.JobData);
+                    accumulatedData.Add(requestStream.Current.Key, requestStream.Current.JobData);
                 }
             }
 

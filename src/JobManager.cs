@@ -62,8 +62,7 @@ public class JobManager
         var result = new Dictionary<string, string>();
         foreach (var (jobId, jobData) in items)
         {
-            var guid1 = SaveJobAsStl(jobData);
-            result[jobId] = guid1;
+            result[jobId] = SaveJobAsStl(jobData);
         }
         return result;
     }
@@ -81,7 +80,7 @@ public class JobManager
 
         // A mount direction already along -Z gives the identity. The opposite direction gives a
         // 180° turn.
-        var transformationMatrix = TransformationMatrix.BuildRotationToReorientDirection(new DCAMair.Geometry.Vector3(jobData.MountDirection), new DCAMair.Geometry.Vector3(0.0, 0.0, -1.0));
+        var transformationMatrix = TransformationMatrix.BuildRotationToReorientDirection(new Vector3(jobData.MountDirection), new Vector3(0.0, 0.0, -1.0));
         var transformedJobMesh = transformationMatrix.Transform(jobData.Mesh);
             
         var options = new JsonSerializerOptions { WriteIndented = true };

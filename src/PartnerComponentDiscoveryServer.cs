@@ -73,11 +73,11 @@ public class PartnerComponentDiscoveryServer
             return;
         }
         
-        var responseBytes = (new ComponentDiscoveryResponse()
+        var responseBytes = new ComponentDiscoveryResponse()
             {
                 Port = grpcCommunicationPort,
                 Host = Dns.GetHostName()
-            })
+            }
             .ToByteArray();
         // The reply goes straight back to the sender's endpoint.
         await udpClient.SendAsync(responseBytes, responseBytes.Length, clientIpEndPoint);

@@ -24,8 +24,7 @@ public class FileUtils
             
         foreach (var facet in facets)
         {
-            var normal = facet.Normal;
-            WriteDirection(writer, normal);
+            WriteDirection(writer, facet.Normal);
                 
             WriteVertex(writer, model.Vertices[facet.V0Idx]);
             WriteVertex(writer, model.Vertices[facet.V1Idx]);
@@ -52,8 +51,7 @@ public class FileUtils
             
         foreach (var facet in facets)
         {
-            var normal = facet.Normal;
-            WriteDirection(writer, normal);
+            WriteDirection(writer, facet.Normal);
                 
             WriteVertex(writer, model.Vertices[facet.V0Idx]);
             WriteVertex(writer, model.Vertices[facet.V1Idx]);
