@@ -138,14 +138,14 @@ namespace DCAMair
                 // If every folder is skipped, CAM still starts with only the -sourcetype pair.
                 foreach (var d in keyJobIdDictionary)
                 {
-                    (jobId, key) = d;
-                    string path = JobManager.JobDataPath + "/" + key;
+                    (key, jobId) = d;
+                    string path = JobManager.JobDataPath + "/" + jobId;
                     string fullPath = Path.GetFullPath(path);
                     // For example, "..\x" resolves to "C:\ddstemp\x" and is skipped. An empty name
                     // resolves to the base folder itself and fails the length test.
                     if (!fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase) || fullPath.Length <= baseDir.Length)
                     {
-                        Console.WriteLine("Skipped job folder outside work directory: " + key);
+                        Console.WriteLine("Skipped job folder outside work directory: " + jobId);
                         continue;
                     }
                     work += " -sourcepath ";
