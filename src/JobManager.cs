@@ -62,7 +62,7 @@ public class JobManager
         var result = new Dictionary<string, string>();
         foreach (var (jobId, jobData) in items)
         {
-            result[jobId] = SaveJobAsStl(jobData);
+            result[jobId] = SaveJobAsJson(jobData);
         }
         return result;
     }
@@ -72,7 +72,7 @@ public class JobManager
     /// Turns the mesh so that its mount direction points along -Z. The turned mesh and the job
     /// description are written as JSON.
     /// </summary>
-    public string SaveJobAsStl(JobData jobData)
+    public string SaveJobAsJson(JobData jobData)
     {
         var jobId = System.Guid.NewGuid().ToString();
         var dir = Path.Combine(JobDataPath, $"{jobId}");
