@@ -508,7 +508,7 @@ namespace DCAMair
                     }
                     else
                     {
-                        Console.WriteLine($"now set {keyValue.ToString()}");
+                        Console.WriteLine($"now set {keyValue}");
                     }
                 }
                 else

@@ -75,7 +75,7 @@ public class JobManager
     public string SaveJobAsJson(JobData jobData)
     {
         var jobId = System.Guid.NewGuid().ToString();
-        var dir = Path.Combine(JobDataPath, $"{jobId}");
+        var dir = Path.Combine(JobDataPath, jobId);
         Directory.CreateDirectory(dir);
 
         // A mount direction already along -Z gives the identity. The opposite direction gives a
@@ -85,8 +85,7 @@ public class JobManager
             
         var options = new JsonSerializerOptions { WriteIndented = true };
         string jsonMesh = System.Text.Json.JsonSerializer.Serialize(transformedJobMesh, options);
-        // The interpolated {0} is the constant 0, so the file is always named rotatedMesh_0.json.
-        File.WriteAllText(Path.Combine(dir, $"rotatedMesh_{0}.json"), jsonMesh); // Serialized Mesh in json file stored in temporary folder  
+        File.WriteAllText(Path.Combine(dir, "rotatedMesh_0.json"), jsonMesh); // Serialized Mesh in json file stored in temporary folder  
         
         // Facet mark keys are unique, so at most one entry matches "OuterSurface". If none
         // matches, the list stays empty.
@@ -108,7 +107,7 @@ public class JobManager
         // 0.
         System.Console.WriteLine(_outerList.CalculateSize());
         
-        File.WriteAllText(Path.Combine(dir, $"JobDescription_{0}.json"), jobData.JobDescription.ToString());
+        File.WriteAllText(Path.Combine(dir, "JobDescription_0.json"), jobData.JobDescription.ToString());
 
         System.Console.WriteLine("jobPath" + dir);
         _log($"Job result saved to: {dir}");
